@@ -7,10 +7,8 @@ using Celeste.Mod;
 using Microsoft.Xna.Framework;
 using MonoMod.Utils;
 using Monocle;
-using Celeste.Mod.Meta;
 using CelesteInput = Celeste.Input;
 using Microsoft.Xna.Framework.Graphics;
-using Celeste.Mod.Helpers;
 
 namespace FrostTempleMapHelper
 {
@@ -48,6 +46,7 @@ namespace FrostTempleMapHelper
         {
             Everest.Events.Level.OnLoadLevel += Level_OnLoadLevel;
             Everest.Events.Level.OnLoadEntity += OnLoadEntity;
+            On.Celeste.OuiChapterSelect.Render += OnChapterSelect_Render;
             DecalRegistry.AddPropertyHandler("frozenWaterfallScale", (decal, attributes) =>
             {
                 // Both attributes are required. A missing or non-numeric value throws while the
@@ -72,10 +71,8 @@ namespace FrostTempleMapHelper
                     On.Celeste.Player.SwimUpdate += Player_SwimUpdate;
                     On.Celeste.PlayerPlayback.ctor_Vector2_PlayerSpriteMode_List1 += PlayerPlayback_ctor_Vector2_PlayerSpriteMode_List1;
                     On.Celeste.PlayerHair.Render += PlayerHair_Render;
-                    On.Celeste.Player.Boost += Player_Boost;
                     On.Celeste.Player.Update += Player_Update;
                     On.Celeste.Player.Render += Player_Render;
-                    On.Celeste.Player.SwimUpdate += Player_SwimUpdate;
                     On.Celeste.Decal.Added += Decal_Added;
                     On.Celeste.WaterFall.Awake += WaterFall_Awake;
                     On.Celeste.Water.Update += Water_Update;
@@ -244,7 +241,7 @@ namespace FrostTempleMapHelper
         /// Walks down in 8-pixel steps from 8 until the level bottom, water, or a solid that blocks
         /// waterfalls. With water starting 24 px below, the result is 24. The minimum result is 8.
         /// </summary>
-        private float GetWaterfallHeight(WaterFall waterfall)
+        internal static float GetWaterfallHeight(WaterFall waterfall)
         {
             float num = 8f;
             Level level = waterfall.Scene as Level;
@@ -320,6 +317,7 @@ namespace FrostTempleMapHelper
         public override void Unload()
         {
             Everest.Events.Level.OnLoadEntity -= OnLoadEntity;
+            On.Celeste.OuiChapterSelect.Render -= OnChapterSelect_Render;
         }
         private void PlayerHair_Render(On.Celeste.PlayerHair.orig_Render orig, PlayerHair self)
         {
