@@ -73,7 +73,7 @@ namespace Celeste
         public static Color NormalHairColor = Color.Firebrick, UsedHairColor = Color.DodgerBlue;
         public static Color NormalBadelineHairColor = Color.Purple, UsedBadelineHairColor = Color.Indigo, TwoDashesBadelineHairColor = Color.HotPink;
 
-        public int Dashes;
+        public int Dashes = 1;
         public bool Dead;
         public Color? OverrideHairColor;
         public Vector2 Speed;
@@ -88,7 +88,6 @@ namespace Celeste
         public override void Added(Scene scene)
         {
             base.Added(scene);
-            Dashes = SceneAs<Level>().Session.Inventory.Dashes;
             Everest.Events.Player.OnSpawn?.Invoke(this);
         }
 

@@ -54,10 +54,7 @@ namespace Monocle
         public T GetEntity<T>() where T : Entity => scene.Entities.OfType<T>().FirstOrDefault();
     }
 
-    public class Hitbox(float width, float height)
-    {
-        public float Width = width, Height = height;
-    }
+    public class Hitbox(float width, float height) { public float Width = width, Height = height; }
 
     public class Entity
     {

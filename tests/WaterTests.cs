@@ -5,8 +5,8 @@ public class WaterTests
     [Fact]
     public void ColoredWaterTakesItsColourAndIsDrawnInIt()
     {
-        ColoredWater[] waters = Load(string.Concat(new[] { "rED", "#00FF00", "00FF0" }.Select(color => FT("coloredWater", more: $"color='{color}'")))).Entities.OfType<ColoredWater>().ToArray();
-        Assert.Equal(new[] { Color.Red, Color.Lime, Color.Transparent }, waters.Select(water => water.baseColor));
+        ColoredWater[] waters = Load(string.Concat(new[] { "rED", "#00FF00", "00FF00", "00FF0" }.Select(color => FT("coloredWater", more: $"color='{color}'")))).Entities.OfType<ColoredWater>().ToArray();
+        Assert.Equal(new[] { Color.Red, Color.Lime, Color.Lime, Color.Transparent }, waters.Select(water => water.baseColor));
         Draw.Drawn.Clear();
         waters[0].Render();
         Assert.Equal(new[] { Color.Red * 0.3f, Color.Red * 0.8f, Color.Red * 0.6f }, Draw.Drawn.Select(drawn => drawn.Color));
