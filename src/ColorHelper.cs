@@ -7,7 +7,7 @@ namespace FrostTempleMapHelper
 {
     internal class ColorHelper
     {
-        private static readonly PropertyInfo[] colorProps = typeof(Color).GetProperties();
+        private static readonly PropertyInfo[] colorProps = typeof(Color).GetProperties(BindingFlags.Public | BindingFlags.Static);
 
         /// <summary>
         /// Named Color properties are matched first, ignoring case. Hex follows, with or without
