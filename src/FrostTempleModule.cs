@@ -207,7 +207,7 @@ namespace FrostTempleMapHelper
                     {
                         // Spikes overlapping this water's rectangle are tinted light blue on every
                         // update, before the water's own update runs.
-                        if (spikes.DisabledColor != Color.AntiqueWhite) spikes.SetSpikeColor(Calc.HexToColor("87CEFA"));
+                        if (spikes.DisabledColor != Color.AntiqueWhite) spikes.SetSpikeColor(Color.LightSkyBlue);
                     }
 
                 }
@@ -230,7 +230,7 @@ namespace FrostTempleMapHelper
                     if (entity.CollideRect(new Rectangle((int)self.X, (int)self.Y, 8, (int)GetWaterfallHeight(self))))
                     {
                         Spikes spikes = (Spikes)entity;
-                        if (spikes.DisabledColor != Color.AntiqueWhite) spikes.SetSpikeColor(Calc.HexToColor("87CEFA"));
+                        if (spikes.DisabledColor != Color.AntiqueWhite) spikes.SetSpikeColor(Color.LightSkyBlue);
                     }
 
                 }
