@@ -243,19 +243,18 @@ namespace FrostTempleMapHelper
         /// </summary>
         internal static float GetWaterfallHeight(WaterFall waterfall)
         {
-            float num = 8f;
+            float height = 8f;
             Level level = waterfall.Scene as Level;
-            Solid solid;
-            for (; waterfall.Y + num < level.Bounds.Bottom && waterfall.Scene.CollideFirst<Water>(new Rectangle((int)waterfall.X, (int)(waterfall.Y + num), 8, 8)) == null; solid = null)
+            while (waterfall.Y + height < level.Bounds.Bottom && waterfall.Scene.CollideFirst<Water>(new Rectangle((int)waterfall.X, (int)(waterfall.Y + height), 8, 8)) == null)
             {
-                solid = waterfall.Scene.CollideFirst<Solid>(new Rectangle((int)waterfall.X, (int)(waterfall.Y + num), 8, 8));
+                Solid solid = waterfall.Scene.CollideFirst<Solid>(new Rectangle((int)waterfall.X, (int)(waterfall.Y + height), 8, 8));
                 if (solid != null && solid.BlockWaterfalls)
                 {
                     break;
                 }
-                num += 8f;
+                height += 8f;
             }
-            return num;
+            return height;
         }
 
         private void Player_Render(On.Celeste.Player.orig_Render orig, Player self)
