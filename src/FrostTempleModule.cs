@@ -169,12 +169,12 @@ namespace FrostTempleMapHelper
             data.Set("scarf", scarf);
             // The scarf is cut into 2-pixel strips. A 9 px tall texture gives 4 segments, and the
             // last odd row is dropped.
-            MTexture[] array = new MTexture[scarf.Height / scarfSegmentSize];
-            for (int i = 0; i < array.Length; i++)
+            MTexture[] segments = new MTexture[scarf.Height / scarfSegmentSize];
+            for (int i = 0; i < segments.Length; i++)
             {
-                array[i] = scarf.GetSubtexture(0, i * scarfSegmentSize, scarf.Width, scarfSegmentSize, null);
+                segments[i] = scarf.GetSubtexture(0, i * scarfSegmentSize, scarf.Width, scarfSegmentSize, null);
             }
-            data.Set("scarfSegments", array);
+            data.Set("scarfSegments", segments);
         }
 
         private void Spikes_Render(On.Celeste.Spikes.orig_Render orig, Celeste.Spikes self)
@@ -185,12 +185,12 @@ namespace FrostTempleMapHelper
             if (self.DisabledColor == Color.AntiqueWhite && self.SceneAs<Level>().Session.Area.GetLevelSet() == FrostTempleModule.frostTempleLevelSet) self.DisabledColor = Color.White;
         }
 
-        private void Player_OnSpawn(Player obj)
+        private void Player_OnSpawn(Player player)
         {
-            Level level = obj.Scene as Level;
+            Level level = player.Scene as Level;
             // Adds one WaterFix per player, and only in this pack.
-            if (obj.Get<WaterFix>() == null && level.Session.Area.GetLevelSet() == frostTempleLevelSet)
-                obj.Add(new WaterFix(true, false));
+            if (player.Get<WaterFix>() == null && level.Session.Area.GetLevelSet() == frostTempleLevelSet)
+                player.Add(new WaterFix(true, false));
         }
 
         private void Water_Update(On.Celeste.Water.orig_Update orig, Celeste.Water self)
