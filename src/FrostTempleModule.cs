@@ -154,9 +154,9 @@ namespace FrostTempleMapHelper
                 chapterSelectRef.Target = self;
                 chapterSelectLevelSet = Celeste.SaveData.Instance.GetLevelSet();
                 if (Celeste.SaveData.Instance.GetLevelSet() == FrostTempleModule.frostTempleLevelSet)
-                    ChapterSelectOrig(Celeste.GFX.Gui["areas/newHover"], data);
+                    SetScarf(Celeste.GFX.Gui["areas/newHover"], data);
                 else
-                    ChapterSelectOrig(Celeste.GFX.Gui["areas/hover"], data);
+                    SetScarf(Celeste.GFX.Gui["areas/hover"], data);
             }
 
             orig(self);
@@ -164,7 +164,7 @@ namespace FrostTempleMapHelper
 
         private static WeakReference chapterSelectRef = new WeakReference(null);
         private static string chapterSelectLevelSet;
-        private static void ChapterSelectOrig(MTexture scarf, DynData<OuiChapterSelect> data)
+        private static void SetScarf(MTexture scarf, DynData<OuiChapterSelect> data)
         {
             data.Set("scarf", scarf);
             // The scarf is cut into 2-pixel strips. A 9 px tall texture gives 4 segments, and the
