@@ -19,7 +19,7 @@ namespace FrostTempleMapHelper
             {
                 if (color.Equals(curColorProp.Name, StringComparison.OrdinalIgnoreCase))
                 {
-                    return (Color)curColorProp.GetValue(default(Color), null);
+                    return (Color)curColorProp.GetValue(null);
                 }
             }
             try
